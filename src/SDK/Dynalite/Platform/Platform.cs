@@ -232,7 +232,7 @@ namespace SOLNOTEC.SDK.Dynalite.Platform
                 {
                     return;
                 }
-                else if(!(paired is DynaliteLight dynalite))
+                if(!(paired is DynaliteLight dynalite))
                 {
                     return;
                 }
