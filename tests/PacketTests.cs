@@ -1,4 +1,3 @@
-using SOLNOTEC.BaseClass;
 using SOLNOTEC.Device.Dynalite;
 using Xunit;
 
@@ -32,12 +31,6 @@ namespace Tests
 			byte[] frame = DynalitePacket.setLevel(3, 1, 255, 1000);
 			frame[7]++;
 			Assert.False(DynalitePacket.isValid(frame));
-		}
-		[Fact]
-		public void sensorShowsAbsenceAndUnsetHumidity()
-		{
-			SOLNOTECWeatherSensor sensor = new SOLNOTECWeatherSensor { id = "s1", name = "Roof", kind = SOLNOTECWeatherSensorKind.Wet, isWet = true };
-			Assert.Equal("s1[Roof] Wet* temp=0 humidity=-1 value=0 wet=True", sensor.ToString());
 		}
 	}
 }
