@@ -12,7 +12,7 @@ namespace Gateway
 {
 	public class DynaliteGateway : IDisposable
 	{
-		public const byte off = 255;
+		private const byte off = 255;
 		private readonly TcpListener listener;
 		private readonly Dictionary<(int, int), byte> levels = new Dictionary<(int, int), byte>();
 		private readonly List<TcpClient> clients = new List<TcpClient>();
@@ -34,7 +34,7 @@ namespace Gateway
 			lock (levels)
 				return levels.TryGetValue((area, channel), out byte value) ? value : off;
 		}
-		public static byte checksum(byte[] frame) => (byte)-frame.Take(7).Sum((b) => b);
+		private static byte checksum(byte[] frame) => (byte)-frame.Take(7).Sum((b) => b);
 		public void send(byte[] data)
 		{
 			Console.WriteLine($"tx {hex(data)}");
