@@ -47,6 +47,15 @@ namespace Tests
 			waitFor(() => gateway.level(1, 2) == DynalitePacket.levelByte(255));
 			gateway.send(DynalitePacket.packet(1, DynalitePacket.cReportLevel, 1, 155, 0));
 			waitFor(() => light.Level == DynalitePacket.level(155));
+			// A light dropped from the count keeps its placement but stays unavailable when its channel reports.
+			DynaliteLight dropped = dynalite.Lights[2];
+			dropped.setChannel(1, 3, DynaliteLight.cDimmer);
+			waitFor(() => dropped.isAvailable);
+			dynalite.Link("127.0.0.1", gateway.Port, 1);
+			gateway.send(DynalitePacket.packet(1, DynalitePacket.cReportLevel, 2, 155, 0));
+			gateway.send(DynalitePacket.packet(1, DynalitePacket.cReportLevel, 1, 1, 0));
+			waitFor(() => light.Level == DynalitePacket.level(1));
+			Assert.False(dropped.isAvailable);
 		}
 		[Fact]
 		public void lightsFollowTheLink()

@@ -236,7 +236,7 @@ namespace SOLNOTEC.Device.Dynalite
 		public void readArea(int area)
 		{
 			onConsole?.Invoke($"{nameof(readArea)} area={area}");
-			foreach (DynaliteLight light in Lights.Where((l) => l.Area == area))
+			foreach (DynaliteLight light in Lights.Where((l) => l.isPlaced && (l.Area == area)))
 				readLevel(light.Area, light.Channel);
 		}
 		public void readLevel(int area, int channel)
@@ -406,7 +406,7 @@ namespace SOLNOTEC.Device.Dynalite
 		internal void applyLevel(int area, int channel, int level)
 		{
 			onConsole?.Invoke($"{nameof(applyLevel)} area={area} channel={channel} level={level}");
-			foreach (DynaliteLight light in Lights.Where((l) => (l.Area == area) && (l.Channel == channel)))
+			foreach (DynaliteLight light in Lights.Where((l) => l.isPlaced && (l.Area == area) && (l.Channel == channel)))
 			{
 				// Availability is only reasserted while online.
 				bool availableChanged = online && light.updateAvailable(true);
