@@ -7,7 +7,6 @@ using Crestron.DeviceDrivers.SDK.EntityModel;
 using SOLNOTEC.Device.Dynalite;
 using System;
 using System.Collections.Generic;
-using ak = SOLNOTEC.BaseClass.StringTranslation;
 
 namespace SOLNOTEC.SDK.Dynalite.Platform
 {
@@ -15,12 +14,12 @@ namespace SOLNOTEC.SDK.Dynalite.Platform
     {
         /* Creation ********************************************************** */
 
-        private volatile bool                    ccb;
-        private readonly object                  cbz = new object();
-        private readonly SOLNOTEC.Device.Dynalite.SOLNOTECDynalite cca = new SOLNOTEC.Device.Dynalite.SOLNOTECDynalite();
+        private volatile bool                    isDisposing;
+        private readonly object                  linkLock = new object();
+        private readonly SOLNOTEC.Device.Dynalite.SOLNOTECDynalite client = new SOLNOTEC.Device.Dynalite.SOLNOTECDynalite();
 
         public Platform(DriverControllerCreationArgs args, DriverImplementationResources resources) :
-            base(args, resources,cby, ak.jm(-156979562), ak.jm(-156979537))
+            base(args, resources,device, StringTranslation.jm(-156979562), StringTranslation.jm(-156979537))
         {
             // Construction failures are reported through onException rather than thrown, so the
             // platform is still created.
@@ -31,7 +30,7 @@ namespace SOLNOTEC.SDK.Dynalite.Platform
             }
             catch (Exception ex)
             {
-                this.onException(ak.jm(-156979536), ex);
+                this.onException(StringTranslation.jm(-156979536), ex);
             }
         }
 
@@ -39,44 +38,44 @@ namespace SOLNOTEC.SDK.Dynalite.Platform
         /// Static so it can be passed to the base constructor call, where instance members are not
         /// available.
         /// </summary>
-        private static SOLNOTECBaseDevice cby = new SOLNOTECBaseDevice()
+        private static SOLNOTECBaseDevice device = new SOLNOTECBaseDevice()
         {
-            Name = ak.jm(-156979491),
-            URL  = ak.jm(-156979474)
+            Name = StringTranslation.jm(-156979491),
+            URL  = StringTranslation.jm(-156979474)
         };
 
         /* Teardown ********************************************************** */
 
         public override void Dispose()
         {
-            this.onConsole?.Invoke(ak.jm(-156979685));
+            this.onConsole?.Invoke(StringTranslation.jm(-156979685));
             // Set before the base and client are disposed, so that link attempts and paired-device
             // callbacks arriving during teardown return early instead of touching disposed
             // objects.
-            this.ccb = true;
+            this.isDisposing = true;
             base.Dispose();
-            this.cca.Dispose();
+            this.client.Dispose();
         }
 
         /* Console *********************************************************** */
 
         protected override void handleDebug()
         {
-            this.onConsole?.Invoke(ak.jm(-156979652));
+            this.onConsole?.Invoke(StringTranslation.jm(-156979652));
 
             /* Initialize Base ************************ */
             base.handleDebug();
 
             /* Client ********************************* */
-            this.cca.setConsole(this.onConsole);
-            this.cca.setTesting(this.isTesting());
+            this.client.setConsole(this.onConsole);
+            this.client.setTesting(this.isTesting());
         }
 
         /* Definition ******************************************************** */
 
         private void initDefinition()
         {
-            this.onConsole?.Invoke(ak.jm(-156979623));
+            this.onConsole?.Invoke(StringTranslation.jm(-156979623));
 
             /* Common ************************ */
             this.setIO(new CPLLCIO(this.getArgs(),this.getResources()));
@@ -91,11 +90,11 @@ namespace SOLNOTEC.SDK.Dynalite.Platform
             this.getIO().onException = this.onException;
             this.getIO().establishIP(string.Empty, 12345);
 
-            this.getIO().addStep(ak.jm(-157013716));
-            this.getIO().addLM(cby.URL);
+            this.getIO().addStep(StringTranslation.jm(-157013716));
+            this.getIO().addLM(device.URL);
 
             // Range is 1 to 255, with a default of 1.
-            this.getIO().addNumber(ak.jm(-156979826), ak.jm(-156979823), ak.jm(-156979798),1, 1, 255, true, false);
+            this.getIO().addNumber(StringTranslation.jm(-156979826), StringTranslation.jm(-156979823), StringTranslation.jm(-156979798),1, 1, 255, true, false);
 
             /* Finish ******************************** */
             CPLLCIO.fillIn(this.getIO().Args.Definition.Items);
@@ -114,28 +113,28 @@ namespace SOLNOTEC.SDK.Dynalite.Platform
 
         private void initClient()
         {
-            this.onConsole?.Invoke(ak.jm(-156979909));
+            this.onConsole?.Invoke(StringTranslation.jm(-156979909));
 
-            this.cca.onException   = this.onException;
-            this.cca.onError       = this.onError;
-            this.cca.onInvalidIP   = this.onInvalidIP;
-            this.cca.onAdd         = this.addPaired;
-            this.cca.onUpdate      = this.onUpdate;
-            this.cca.onEnd         = this.onEnd;
+            this.client.onException   = this.onException;
+            this.client.onError       = this.onError;
+            this.client.onInvalidIP   = this.onInvalidIP;
+            this.client.onAdd         = this.addPaired;
+            this.client.onUpdate      = this.onUpdate;
+            this.client.onEnd         = this.onEnd;
   
-            this.cca.setConsole(this.onConsole);
-            this.cca.setTesting(this.isTesting());
+            this.client.setConsole(this.onConsole);
+            this.client.setTesting(this.isTesting());
         }
 
         /* Define ************************************************************ */
 
         protected override ConfigurationItemErrors ApplyConfigurationItems(DataDrivenConfigurationController.ApplyConfigurationAction action, string stepId, IDictionary<string, DriverEntityValue?> values)
         {
-            this.onConsole?.Invoke(string.Format(ak.jm(-156979871), ak.jm(-156979562), action, stepId));
+            this.onConsole?.Invoke(string.Format(StringTranslation.jm(-156979871), StringTranslation.jm(-156979562), action, stepId));
             try
             {
                 // This step returns no errors without running the base apply or linking.
-                if (stepId == ak.jm(-157007756))
+                if (stepId == StringTranslation.jm(-157007756))
                 {
                     return null;
                 }
@@ -149,7 +148,7 @@ namespace SOLNOTEC.SDK.Dynalite.Platform
                 (
                     (action == DataDrivenConfigurationController.ApplyConfigurationAction.StandardApplyAndValidate ||
                     action == DataDrivenConfigurationController.ApplyConfigurationAction.CustomApplyAndValidate && 
-                        (stepId == ak.jm(-156999778) || stepId == ak.jm(-157013716))) && 
+                        (stepId == StringTranslation.jm(-156999778) || stepId == StringTranslation.jm(-157013716))) && 
                     this.getErrors().Count == 0
                 )
                 {
@@ -158,7 +157,7 @@ namespace SOLNOTEC.SDK.Dynalite.Platform
             }
             catch (Exception ex)
             {
-                this.onException(ak.jm(-156980077), ex);
+                this.onException(StringTranslation.jm(-156980077), ex);
             }
 
             return handleApplyConfigurationItemsReturn();
@@ -168,34 +167,34 @@ namespace SOLNOTEC.SDK.Dynalite.Platform
 
         private void linkClient()
         {
-            this.onConsole?.Invoke(ak.jm(-156980028));
+            this.onConsole?.Invoke(StringTranslation.jm(-156980028));
             try
             {
                 // Serialises link attempts, so an apply and a retry cannot run Link at the same
                 // time. The disposal flag is rechecked inside the lock.
-                lock (this.cbz)
+                lock (this.linkLock)
                 {
-                    if (this.ccb)
+                    if (this.isDisposing)
                     {
                         return;
                     }
                 
-                    string ipTextBox   = (this.getIO().getString(ak.jm(-156999772)) ?? string.Empty).Trim();
-                    int    ipPort      = (int)this.getIO().getLong(ak.jm(-156999689));
-                    int    baud        = (int)this.getIO().getLong(ak.jm(-156979826));
+                    string ipTextBox   = (this.getIO().getString(StringTranslation.jm(-156999772)) ?? string.Empty).Trim();
+                    int    ipPort      = (int)this.getIO().getLong(StringTranslation.jm(-156999689));
+                    int    baud        = (int)this.getIO().getLong(StringTranslation.jm(-156979826));
 
                     //Link
                     this.linkDone();
            
-                    bool joined = this.cca.Link(ipTextBox, ipPort, baud, this.isTesting());
-                    this.onConsole?.Invoke(string.Format(ak.jm(-156979985), ak.jm(-156979562), ipTextBox, ipPort, baud, joined));
+                    bool joined = this.client.Link(ipTextBox, ipPort, baud, this.isTesting());
+                    this.onConsole?.Invoke(string.Format(StringTranslation.jm(-156979985), StringTranslation.jm(-156979562), ipTextBox, ipPort, baud, joined));
 
                     //Steps
                     if (!joined && this.getErrors().Count == 0)
                     {
                         // The message shows the default port when none is set. For example, a port
                         // of 0 is reported as 12345, matching the port passed to establishIP.
-                        this.noAnswer(ak.jm(-156999772), string.Format(ak.jm(-156980199), ipTextBox, ipPort > 0 ? ipPort : 12345));
+                        this.noAnswer(StringTranslation.jm(-156999772), string.Format(StringTranslation.jm(-156980199), ipTextBox, ipPort > 0 ? ipPort : 12345));
                         // A retry is only scheduled when Link failed without recording a
                         // configuration error.
                         this.linkAgain(this.stepOne);
@@ -204,16 +203,16 @@ namespace SOLNOTEC.SDK.Dynalite.Platform
             }
             catch (Exception ex)
             {
-                this.onException(ak.jm(-156980028), ex);
+                this.onException(StringTranslation.jm(-156980028), ex);
             }
         }
 
         private void stepOne()
         {
-            this.onConsole?.Invoke(string.Format(ak.jm(-156980112), ak.jm(-156979562), this.cca.isConnected));
+            this.onConsole?.Invoke(string.Format(StringTranslation.jm(-156980112), StringTranslation.jm(-156979562), this.client.isConnected));
             // linkDone is only repeated once the client reports a connection, so a retry that is
             // still unconnected changes nothing.
-            if (this.cca.isConnected)
+            if (this.client.isConnected)
             {
                 this.linkDone();
             }
@@ -223,12 +222,12 @@ namespace SOLNOTEC.SDK.Dynalite.Platform
 
         private void addPaired(SOLNOTECBaseDevice paired)
         {
-            this.onConsole?.Invoke(ak.jm(-156980344)+paired.ID+ak.jm(-156997022)+paired.Name);
+            this.onConsole?.Invoke(StringTranslation.jm(-156980344)+paired.ID+StringTranslation.jm(-156997022)+paired.Name);
             try
             {
                 // The disposal flag is read without the lock. It is volatile, so the latest value
                 // is seen.
-                if (this.ccb || this.filterPairedDevice(paired))
+                if (this.isDisposing || this.filterPairedDevice(paired))
                 {
                     return;
                 }
@@ -247,24 +246,24 @@ namespace SOLNOTEC.SDK.Dynalite.Platform
             }
             catch (Exception ex)
             {
-                this.onException(ak.jm(-156980298), ex);
+                this.onException(StringTranslation.jm(-156980298), ex);
             }
         }
 
         private void establishPaired(CPLLCSDKPairedLight sdkfixturePaired)
         {
-            this.onConsole?.Invoke(ak.jm(-156980267)+ sdkfixturePaired.Light.ID);
+            this.onConsole?.Invoke(StringTranslation.jm(-156980267)+ sdkfixturePaired.Light.ID);
 
             // Caps the stored number at the item's maximum of 255. For example, 300 becomes 255.
             int number = System.Math.Min(sdkfixturePaired.Light.Number, 255);
-            sdkfixturePaired.nd.addNumber(ak.jm(-156980240), ak.jm(-156980475), ak.jm(-156980470), 1, 1, 255, true, false);
-            sdkfixturePaired.nd.addNumber(ak.jm(-156980396), ak.jm(-156980378), ak.jm(-156980376), number, 1, 255, true, false);
-            sdkfixturePaired.nd.addList(ak.jm(-156980727), ak.jm(-156980710), ak.jm(-156980689), ak.jm(-156994204), DynaliteLight.types, true);
+            sdkfixturePaired.nd.addNumber(StringTranslation.jm(-156980240), StringTranslation.jm(-156980475), StringTranslation.jm(-156980470), 1, 1, 255, true, false);
+            sdkfixturePaired.nd.addNumber(StringTranslation.jm(-156980396), StringTranslation.jm(-156980378), StringTranslation.jm(-156980376), number, 1, 255, true, false);
+            sdkfixturePaired.nd.addList(StringTranslation.jm(-156980727), StringTranslation.jm(-156980710), StringTranslation.jm(-156980689), StringTranslation.jm(-156994204), DynaliteLight.types, true);
         }
 
         private void pairedHasApplied(CPLLCSDKPairedLight state)
         {
-            this.onConsole?.Invoke(ak.jm(-156980833)+ state.Light.ID);
+            this.onConsole?.Invoke(StringTranslation.jm(-156980833)+ state.Light.ID);
 
             try
             {
@@ -272,24 +271,24 @@ namespace SOLNOTEC.SDK.Dynalite.Platform
                 {
                     return;
                 }
-                int channel             = (int)state.nd.getLong(ak.jm(-156980240));
-                int sectionOffset       = (int)state.nd.getLong(ak.jm(-156980396));
-                string type             = state.nd.getString(ak.jm(-156980727));
+                int channel             = (int)state.nd.getLong(StringTranslation.jm(-156980240));
+                int sectionOffset       = (int)state.nd.getLong(StringTranslation.jm(-156980396));
+                string type             = state.nd.getString(StringTranslation.jm(-156980727));
                 string result           = lightState.setChannel(channel, sectionOffset, type);
-                this.onConsole?.Invoke(string.Format(ak.jm(-156980806), ak.jm(-156979562), lightState.ID, channel, sectionOffset, type, result));
+                this.onConsole?.Invoke(string.Format(StringTranslation.jm(-156980806), StringTranslation.jm(-156979562), lightState.ID, channel, sectionOffset, type, result));
                 // An empty result means the channel was accepted. Any other text is shown as an
                 // error on the item it belongs to.
                 if (result != string.Empty)
                 {
                     // The prefix of the result decides whether the error goes to the first number
                     // item or the second.
-                    state.eDict[result.StartsWith(ak.jm(-156980752)) ? ak.jm(-156980240) : ak.jm(-156980396)] = result;
+                    state.eDict[result.StartsWith(StringTranslation.jm(-156980752)) ? StringTranslation.jm(-156980240) : StringTranslation.jm(-156980396)] = result;
                 }
 
             }
             catch (Exception ex)
             {
-                this.onException(ak.jm(-156980991), ex);
+                this.onException(StringTranslation.jm(-156980991), ex);
             }     
         }
 
@@ -297,7 +296,7 @@ namespace SOLNOTEC.SDK.Dynalite.Platform
 
         private void onInvalidIP()
         {
-            this.onConsole?.Invoke(ak.jm(-156980947));
+            this.onConsole?.Invoke(StringTranslation.jm(-156980947));
         }
     }
 }
