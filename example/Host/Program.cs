@@ -45,7 +45,7 @@ while (((line = Console.ReadLine()) != null) && (line.Trim() != "quit"))
 				break;
 			case "place":
 				CPLLCSDKPairedLight placed = light(words[1]);
-				Console.WriteLine(apply(placed.ConfigurationController, placed.nd.Args, words.Skip(2)));
+				Console.WriteLine(apply(placed.ConfigurationController, placed.io.Args, words.Skip(2)));
 				break;
 			case "on":
 				light(words[1]).setOn(time(words, 2));

@@ -14,7 +14,7 @@ namespace SOLNOTEC.SDK.Platform
 	public class CPLLCSDKPairedLight
 	{
 		public SOLNOTECLightDevice Light { get; }
-		public CPLLCIO nd { get; }
+		public CPLLCIO io { get; }
 		/// <summary>
 		/// Item id to error, written while onApplied runs and handed back to the host.
 		/// </summary>
@@ -28,10 +28,10 @@ namespace SOLNOTEC.SDK.Platform
 		public CPLLCSDKPairedLight(ICPLLCOwner owner, SOLNOTECLightDevice light, bool testing, Action<CPLLCSDKPairedLight> establish)
 		{
 			Light = light;
-			nd = new CPLLCIO(new DriverControllerCreationArgs(), owner.getResources()) { onConsole = testing ? owner.onConsole : null, onException = owner.onException };
+			io = new CPLLCIO(new DriverControllerCreationArgs(), owner.getResources()) { onConsole = testing ? owner.onConsole : null, onException = owner.onException };
 			establish(this);
-			ConfigurationController = new DelegateDataDrivenConfigurationController(nd.Args, apply, null, null);
-			nd.ConfigurationController = ConfigurationController;
+			ConfigurationController = new DelegateDataDrivenConfigurationController(io.Args, apply, null, null);
+			io.ConfigurationController = ConfigurationController;
 		}
 		/// <summary>
 		/// The transition time is in the light's units, TTunitMs each; none is no fade.
@@ -55,8 +55,8 @@ namespace SOLNOTEC.SDK.Platform
 		private void transition(long? time) => Light.TT = (time ?? 0L) * Light.TTunitMs;
 		private ConfigurationItemErrors apply(DataDrivenConfigurationController.ApplyConfigurationAction action, string stepId, IDictionary<string, DriverEntityValue?> values)
 		{
-			nd.onConsole?.Invoke($"{Light.ID} {nameof(apply)} {action}");
-			nd.store(values);
+			io.onConsole?.Invoke($"{Light.ID} {nameof(apply)} {action}");
+			io.store(values);
 			eDict.Clear();
 			onApplied?.Invoke(this);
 			return eDict.Count == 0 ? null : new ConfigurationItemErrors(eDict);

@@ -62,7 +62,7 @@ namespace SOLNOTEC.SDK.Platform
 			io.onConsole = onConsole;
 			lock (pairedLights)
 				foreach (CPLLCSDKPairedLight paired in pairedLights.Values)
-					paired.nd.onConsole = onConsole;
+					paired.io.onConsole = onConsole;
 		}
 		public void toConsole(string message) => CrestronConsole.PrintLine(message);
 		public void onException(string message, Exception exception) => CrestronConsole.PrintLine($"{message} {exception.Message}");

@@ -179,25 +179,25 @@ namespace SOLNOTEC.SDK.Dynalite.Platform
                         return;
                     }
                 
-                    string ipTextBox   = (this.getIO().getString(StringTranslation.jm(-156999772)) ?? string.Empty).Trim();
+                    string ipAddress   = (this.getIO().getString(StringTranslation.jm(-156999772)) ?? string.Empty).Trim();
                     int    ipPort      = (int)this.getIO().getLong(StringTranslation.jm(-156999689));
-                    int    baud        = (int)this.getIO().getLong(StringTranslation.jm(-156979826));
+                    int    lights      = (int)this.getIO().getLong(StringTranslation.jm(-156979826));
 
                     //Link
                     this.linkDone();
            
-                    bool joined = this.client.Link(ipTextBox, ipPort, baud, this.isTesting());
-                    this.onConsole?.Invoke(string.Format(StringTranslation.jm(-156979985), StringTranslation.jm(-156979562), ipTextBox, ipPort, baud, joined));
+                    bool joined = this.client.Link(ipAddress, ipPort, lights, this.isTesting());
+                    this.onConsole?.Invoke(string.Format(StringTranslation.jm(-156979985), StringTranslation.jm(-156979562), ipAddress, ipPort, lights, joined));
 
                     //Steps
                     if (!joined && this.getErrors().Count == 0)
                     {
                         // The message shows the default port when none is set. For example, a port
                         // of 0 is reported as 12345, matching the port passed to establishIP.
-                        this.noAnswer(StringTranslation.jm(-156999772), string.Format(StringTranslation.jm(-156980199), ipTextBox, ipPort > 0 ? ipPort : 12345));
+                        this.noAnswer(StringTranslation.jm(-156999772), string.Format(StringTranslation.jm(-156980199), ipAddress, ipPort > 0 ? ipPort : 12345));
                         // A retry is only scheduled when Link failed without recording a
                         // configuration error.
-                        this.linkAgain(this.stepOne);
+                        this.linkAgain(this.checkLink);
                     }
                 }
             }
@@ -207,7 +207,7 @@ namespace SOLNOTEC.SDK.Dynalite.Platform
             }
         }
 
-        private void stepOne()
+        private void checkLink()
         {
             this.onConsole?.Invoke(string.Format(StringTranslation.jm(-156980112), StringTranslation.jm(-156979562), this.client.isConnected));
             // linkDone is only repeated once the client reports a connection, so a retry that is
@@ -231,18 +231,18 @@ namespace SOLNOTEC.SDK.Dynalite.Platform
                 {
                     return;
                 }
-                if(!(paired is DynaliteLight dynalite))
+                if(!(paired is DynaliteLight light))
                 {
                     return;
                 }
 
-                // establishPaired is handed in as the callback that adds the channel, number and
+                // establishPaired is handed in as the callback that adds the area, channel and
                 // type items for this light.
-                var sdkdynalite = new CPLLCSDKPairedLight(this, dynalite, this.isTesting(), this.establishPaired)
+                var pairedLight = new CPLLCSDKPairedLight(this, light, this.isTesting(), this.establishPaired)
                 {
                     onApplied          = this.pairedHasApplied
                 };
-                this.establishPairedDevice(sdkdynalite, paired, sdkdynalite.UxCategory);
+                this.establishPairedDevice(pairedLight, paired, pairedLight.UxCategory);
             }
             catch (Exception ex)
             {
@@ -250,39 +250,39 @@ namespace SOLNOTEC.SDK.Dynalite.Platform
             }
         }
 
-        private void establishPaired(CPLLCSDKPairedLight sdkfixturePaired)
+        private void establishPaired(CPLLCSDKPairedLight paired)
         {
-            this.onConsole?.Invoke(StringTranslation.jm(-156980267)+ sdkfixturePaired.Light.ID);
+            this.onConsole?.Invoke(StringTranslation.jm(-156980267)+ paired.Light.ID);
 
             // Caps the stored number at the item's maximum of 255. For example, 300 becomes 255.
-            int number = System.Math.Min(sdkfixturePaired.Light.Number, 255);
-            sdkfixturePaired.nd.addNumber(StringTranslation.jm(-156980240), StringTranslation.jm(-156980475), StringTranslation.jm(-156980470), 1, 1, 255, true, false);
-            sdkfixturePaired.nd.addNumber(StringTranslation.jm(-156980396), StringTranslation.jm(-156980378), StringTranslation.jm(-156980376), number, 1, 255, true, false);
-            sdkfixturePaired.nd.addList(StringTranslation.jm(-156980727), StringTranslation.jm(-156980710), StringTranslation.jm(-156980689), StringTranslation.jm(-156994204), DynaliteLight.types, true);
+            int number = System.Math.Min(paired.Light.Number, 255);
+            paired.io.addNumber(StringTranslation.jm(-156980240), StringTranslation.jm(-156980475), StringTranslation.jm(-156980470), 1, 1, 255, true, false);
+            paired.io.addNumber(StringTranslation.jm(-156980396), StringTranslation.jm(-156980378), StringTranslation.jm(-156980376), number, 1, 255, true, false);
+            paired.io.addList(StringTranslation.jm(-156980727), StringTranslation.jm(-156980710), StringTranslation.jm(-156980689), StringTranslation.jm(-156994204), DynaliteLight.types, true);
         }
 
-        private void pairedHasApplied(CPLLCSDKPairedLight state)
+        private void pairedHasApplied(CPLLCSDKPairedLight paired)
         {
-            this.onConsole?.Invoke(StringTranslation.jm(-156980833)+ state.Light.ID);
+            this.onConsole?.Invoke(StringTranslation.jm(-156980833)+ paired.Light.ID);
 
             try
             {
-                if (!(state.Light is DynaliteLight lightState))
+                if (!(paired.Light is DynaliteLight light))
                 {
                     return;
                 }
-                int channel             = (int)state.nd.getLong(StringTranslation.jm(-156980240));
-                int sectionOffset       = (int)state.nd.getLong(StringTranslation.jm(-156980396));
-                string type             = state.nd.getString(StringTranslation.jm(-156980727));
-                string result           = lightState.setChannel(channel, sectionOffset, type);
-                this.onConsole?.Invoke(string.Format(StringTranslation.jm(-156980806), StringTranslation.jm(-156979562), lightState.ID, channel, sectionOffset, type, result));
+                int area                = (int)paired.io.getLong(StringTranslation.jm(-156980240));
+                int channel             = (int)paired.io.getLong(StringTranslation.jm(-156980396));
+                string type             = paired.io.getString(StringTranslation.jm(-156980727));
+                string result           = light.setChannel(area, channel, type);
+                this.onConsole?.Invoke(string.Format(StringTranslation.jm(-156980806), StringTranslation.jm(-156979562), light.ID, area, channel, type, result));
                 // An empty result means the channel was accepted. Any other text is shown as an
                 // error on the item it belongs to.
                 if (result != string.Empty)
                 {
                     // The prefix of the result decides whether the error goes to the first number
                     // item or the second.
-                    state.eDict[result.StartsWith(StringTranslation.jm(-156980752)) ? StringTranslation.jm(-156980240) : StringTranslation.jm(-156980396)] = result;
+                    paired.eDict[result.StartsWith(StringTranslation.jm(-156980752)) ? StringTranslation.jm(-156980240) : StringTranslation.jm(-156980396)] = result;
                 }
 
             }
