@@ -15,7 +15,7 @@ namespace SOLNOTEC.Device.Dynalite
 		/// <summary>
 		/// setOn restores the last non-zero level; a light never seen on goes to full.
 		/// </summary>
-		private int onLevel = 255;
+		private int onLevel = SOLNOTECDynalite.levelMax;
 		private bool listed = true;
 		private int levelValue;
 		public int Area { get => areaNumber; }
@@ -43,7 +43,7 @@ namespace SOLNOTEC.Device.Dynalite
 			Model = cDimmer;
 			isDimmable = true;
 			IScale.deviceMin = 0d;
-			IScale.deviceMax = 255d;
+			IScale.deviceMax = SOLNOTECDynalite.levelMax;
 			TTunitMs = 1000L;
 			isAvailable = false;
 			isInitialized = true;
@@ -83,9 +83,9 @@ namespace SOLNOTEC.Device.Dynalite
 		{
 			onConsole?.Invoke($"{ID} updateLevel {level}");
 			// Clamped to 0..255; a relay snaps to 0 or 255, so 40 becomes 255.
-			int clamped = Math.Max(0, Math.Min(SOLNOTECDynalite.lightsMax, level));
+			int clamped = Math.Max(0, Math.Min(SOLNOTECDynalite.levelMax, level));
 			if (isRelay)
-				clamped = clamped > 0 ? SOLNOTECDynalite.lightsMax : 0;
+				clamped = clamped > 0 ? SOLNOTECDynalite.levelMax : 0;
 			bool on = clamped > 0;
 			// Compared before the new level is stored.
 			bool changed = (on != isOn) || (clamped != Level);
@@ -93,14 +93,14 @@ namespace SOLNOTEC.Device.Dynalite
 			// Only a non-zero level is kept, so off does not lose the level setOn restores.
 			if (on)
 				onLevel = clamped;
-			I = (double)clamped / SOLNOTECDynalite.lightsMax;
+			I = (double)clamped / SOLNOTECDynalite.levelMax;
 			isOn = on;
 			return changed;
 		}
 		public override void setOn()
 		{
 			onConsole?.Invoke($"{ID} {nameof(setOn)} {onLevel}");
-			sendLevel(isRelay ? SOLNOTECDynalite.lightsMax : onLevel, TT);
+			sendLevel(isRelay ? SOLNOTECDynalite.levelMax : onLevel, TT);
 		}
 		public override void setOff()
 		{
@@ -110,14 +110,14 @@ namespace SOLNOTEC.Device.Dynalite
 		public override void setI()
 		{
 			onConsole?.Invoke($"{ID} {nameof(setI)} {I}");
-			sendLevel((int)Math.Round(Math.Max(0d, Math.Min(1d, I)) * SOLNOTECDynalite.lightsMax), TT);
+			sendLevel((int)Math.Round(Math.Max(0d, Math.Min(1d, I)) * SOLNOTECDynalite.levelMax), TT);
 		}
 		private void sendLevel(int level, long fadeMs)
 		{
 			onConsole?.Invoke($"{ID} sendLevel area={Area} channel={Channel} level={level} ms={fadeMs}");
 			if (!isPlaced)
 				return;
-			int target = isRelay ? (level > 0 ? SOLNOTECDynalite.lightsMax : 0) : level;
+			int target = isRelay ? (level > 0 ? SOLNOTECDynalite.levelMax : 0) : level;
 			// Relays are always sent with no fade.
 			owner.send(DynalitePacket.setLevel(Area, Channel, target, isRelay ? 0L : fadeMs));
 			// The level is shown at once while the light is available, without waiting for the bus

@@ -25,7 +25,7 @@ namespace SOLNOTEC.Device.Dynalite
 		public static byte[] packet(int area, int opcode, int d0, int d1, int d2)
 		{
 			// Layout: start byte, area, d0, opcode, d1, d2, join, checksum.
-			byte[] result = new byte[] { cLogical, (byte)area, (byte)d0, (byte)opcode, (byte)d1, (byte)d2, (byte)cJoin, 0 };
+			byte[] result = new byte[] { cLogical, (byte)area, (byte)d0, (byte)opcode, (byte)d1, (byte)d2, cJoin, 0 };
 			result[7] = checksum(result);
 			return result;
 		}
@@ -42,7 +42,7 @@ namespace SOLNOTEC.Device.Dynalite
 		public static bool isPreset(int opcode) => ((opcode >= 0) && (opcode <= 3)) || ((opcode >= 10) && (opcode <= 13));
 		public static byte levelByte(int level)
 		{
-			int clamped = Math.Max(0, Math.Min(SOLNOTECDynalite.lightsMax, level));
+			int clamped = Math.Max(0, Math.Min(SOLNOTECDynalite.levelMax, level));
 			// Inverted scale: level 0 sends 255 and level 255 sends 1.
 			return (byte)(cJoin - (int)Math.Round((double)clamped * (cJoin - 1) / cJoin));
 		}

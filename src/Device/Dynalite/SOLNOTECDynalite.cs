@@ -12,7 +12,7 @@ namespace SOLNOTEC.Device.Dynalite
 		public const int defaultPort = 12345;
 		public const int areaMax = 255;
 		public const int channelMax = 255;
-		public const int lightsMax = 255;
+		public const int levelMax = 255;
 		private bool testMode;
 		private readonly SOLNOTECTcp tcp = new SOLNOTECTcp { autoReconnect = true };
 		private readonly PCQueue<byte[]> rxQueue = new PCQueue<byte[]>("Dynalite.rx", ThreadPriority.Normal, 100);
@@ -192,7 +192,7 @@ namespace SOLNOTEC.Device.Dynalite
 				DynaliteLight other = lightMap.Values.FirstOrDefault((l) => (l != light) && (l.Area == area) && (l.Channel == channel));
 				if (other != null)
 					return $"Area {area} channel {channel} is already {other.Name}";
-				light.place(area, channel, match == "Relay");
+				light.place(area, channel, match == DynaliteLight.cRelay);
 			}
 			activate(light);
 			return string.Empty;

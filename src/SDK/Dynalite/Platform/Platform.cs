@@ -16,7 +16,7 @@ namespace SOLNOTEC.SDK.Dynalite.Platform
 
         private volatile bool                    isDisposing;
         private readonly object                  linkLock = new object();
-        private readonly SOLNOTEC.Device.Dynalite.SOLNOTECDynalite client = new SOLNOTEC.Device.Dynalite.SOLNOTECDynalite();
+        private readonly SOLNOTECDynalite client = new SOLNOTECDynalite();
 
         public Platform(DriverControllerCreationArgs args, DriverImplementationResources resources) :
             base(args, resources,device, StringTranslation.jm(-156979562), StringTranslation.jm(-156979537))
@@ -88,7 +88,7 @@ namespace SOLNOTEC.SDK.Dynalite.Platform
                 this.getIO().onConsole = this.toConsole;
             }
             this.getIO().onException = this.onException;
-            this.getIO().establishIP(string.Empty, 12345);
+            this.getIO().establishIP(string.Empty, SOLNOTECDynalite.defaultPort);
 
             this.getIO().addStep(StringTranslation.jm(-157013716));
             this.getIO().addLM(device.URL);
@@ -194,7 +194,7 @@ namespace SOLNOTEC.SDK.Dynalite.Platform
                     {
                         // The message shows the default port when none is set. For example, a port
                         // of 0 is reported as 12345, matching the port passed to establishIP.
-                        this.noAnswer(StringTranslation.jm(-156999772), string.Format(StringTranslation.jm(-156980199), ipAddress, ipPort > 0 ? ipPort : 12345));
+                        this.noAnswer(StringTranslation.jm(-156999772), string.Format(StringTranslation.jm(-156980199), ipAddress, ipPort > 0 ? ipPort : SOLNOTECDynalite.defaultPort));
                         // A retry is only scheduled when Link failed without recording a
                         // configuration error.
                         this.linkAgain(this.checkLink);
@@ -255,9 +255,9 @@ namespace SOLNOTEC.SDK.Dynalite.Platform
             this.onConsole?.Invoke(StringTranslation.jm(-156980267)+ paired.Light.ID);
 
             // Caps the stored number at the item's maximum of 255. For example, 300 becomes 255.
-            int number = System.Math.Min(paired.Light.Number, 255);
-            paired.io.addNumber(StringTranslation.jm(-156980240), StringTranslation.jm(-156980475), StringTranslation.jm(-156980470), 1, 1, 255, true, false);
-            paired.io.addNumber(StringTranslation.jm(-156980396), StringTranslation.jm(-156980378), StringTranslation.jm(-156980376), number, 1, 255, true, false);
+            int number = Math.Min(paired.Light.Number, SOLNOTECDynalite.channelMax);
+            paired.io.addNumber(StringTranslation.jm(-156980240), StringTranslation.jm(-156980475), StringTranslation.jm(-156980470), 1, 1, SOLNOTECDynalite.areaMax, true, false);
+            paired.io.addNumber(StringTranslation.jm(-156980396), StringTranslation.jm(-156980378), StringTranslation.jm(-156980376), number, 1, SOLNOTECDynalite.channelMax, true, false);
             paired.io.addList(StringTranslation.jm(-156980727), StringTranslation.jm(-156980710), StringTranslation.jm(-156980689), StringTranslation.jm(-156994204), DynaliteLight.types, true);
         }
 
